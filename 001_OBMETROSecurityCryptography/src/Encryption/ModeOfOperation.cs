@@ -1,0 +1,8 @@
+namespace OBMETRO.Security.Cryptography.Encryption
+{
+    internal enum ModeOfOperation
+    {
+        Encrypt,
+        Decrypt
+    }
+}

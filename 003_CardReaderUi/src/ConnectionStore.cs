@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Text;
+using WPFClient.Data;
+
+/// <summary>
+/// Single shared store of saved connections, persisted as one binary file beneath the common
+/// application data folder.
+/// </summary>
+public sealed class ConnectionStore
+{
+    private string folderPath;
+
+    private List<ConnectionData> connections;
+    private String folderName = StringLookup.GetString(-1527870144);
+    private String fileName = StringLookup.GetString(-1527870086);
+
+    public ConnectionStore()
+    {
+        connections = new List<ConnectionData>();
+        // folderName is appended directly, so it must carry its own leading path separator.
+        folderPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + folderName;
+        if (!Directory.Exists(folderPath))
+        {
+            Directory.CreateDirectory(folderPath);
+        }
+        Load();
+    }
+
+    /// <summary>
+    /// Built during type initialisation, so a failure creating the folder or reading the file
+    /// surfaces as TypeInitializationException.
+    /// </summary>
+    private static readonly ConnectionStore instance = new ConnectionStore();
+
+    public static ConnectionStore GetInstance()
+    {
+        return instance;
+    }
+
+    public void AddConnection(Guid guid, string text, string text2, string text3, string text4)
+    {
+        ConnectionData item = new ConnectionData
+        {
+            ConnectionID = guid,
+            ConnectionName = text
+        };
+        item.SetFirstText(text2);
+        item.SetFlag(true);
+        item.SetSecondText(String.Empty);
+        item.SetTimestamp(null);
+        item.SetThirdText(String.Empty);
+        item.SetFourthText(text3);
+        item.SetFifthText(text4);
+        connections.Add(item);
+        Save();
+    }
+
+    /// <summary>
+    /// The connection must exist; SingleOrDefault returns null for an unknown guid and the first
+    /// setter then throws, and duplicate ids throw InvalidOperationException.
+    /// </summary>
+    public void UpdateConnection(Guid guid, string text, string text2, bool text3, string text4, DateTime? text5, String text6, string text7, string text8)
+    {
+        var connection = connections.Where(a => a.ConnectionID == guid).SingleOrDefault();
+        connection.SetSecondText(text4);
+        connection.SetTimestamp(text5);
+        connection.ConnectionName = text;
+        connection.SetFirstText(text2);
+        connection.SetThirdText(text6);
+        connection.SetFlag(text3);
+        connection.SetFourthText(text7);
+        connection.SetFifthText(text8);
+        Save();
+    }
+
+    /// <summary>
+    /// An unknown guid yields null, which List.Remove ignores; the file is still rewritten.
+    /// </summary>
+    public void RemoveConnection(Guid guid)
+    {
+        var connection = connections.Where(a => a.ConnectionID == guid).SingleOrDefault();
+        connections.Remove(connection);
+        Save();
+    }
+
+
+    /// <summary>
+    /// Every change rewrites the whole list; IO failures are swallowed, so the in-memory list can
+    /// differ from disk.
+    /// </summary>
+    private void Save()
+    {
+        try
+        {
+            if (File.Exists(folderPath))
+            {
+                File.Delete(folderPath);
+            }
+            // OpenOrCreate does not truncate, so a shorter payload leaves old trailing bytes after
+            // the new data.
+            using (Stream file = File.Open(folderPath + fileName, FileMode.OpenOrCreate))
+            {
+                System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bin = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                bin.Serialize(file, connections);
+            }
+        }
+        catch (System.IO.IOException ex)
+        {
+
+        }
+    }
+
+    /// <summary>
+    /// Entries are appended to the current list; a missing file leaves it empty, and malformed data
+    /// throws out of the constructor.
+    /// </summary>
+    private void Load()
+    {
+
+        if (File.Exists(folderPath + fileName))
+        {
+            using (Stream openFileStream = File.Open(folderPath + fileName, FileMode.Open))
+            {
+                System.Runtime.Serialization.Formatters.Binary.BinaryFormatter deserializer = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                deserializer.Binder = new ConnectionBinder();
+
+                foreach (ConnectionData container in (List<ConnectionData>)deserializer.Deserialize(openFileStream))
+                {
+                    connections.Add(container);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Returns the live list, so callers' edits bypass Save until the next change.
+    /// </summary>
+    public List<ConnectionData> GetConnections()
+    {
+        return connections;
+    }
+
+    public ConnectionData FindConnection(Guid guid)
+    {
+        var connection = connections.Where(a => a.ConnectionID == guid).SingleOrDefault();
+        return connection;
+    }
+
+    /// <summary>
+    /// Restricts deserialisation to the connection types, their assembly, Guid and DateTime; any
+    /// other type stops the load with SerializationException.
+    /// </summary>
+    private sealed class ConnectionBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = Type.GetType(typeName + ", " + assemblyName, false);
+            if (type != null
+                && (type == typeof(List<ConnectionData>)
+                    || type == typeof(ConnectionData[])
+                    || type.Assembly == typeof(ConnectionData).Assembly
+                    || type == typeof(Guid)
+                    || type == typeof(DateTime)
+                    || type == typeof(DateTime?)))
+            {
+                return type;
+            }
+            throw new SerializationException();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using OBMETRO.SmartCard.Communication;
+using System;
+
+/// <summary>
+/// Identifies the reader a delete command targets.
+/// </summary>
+public sealed class ReaderSelectedEventArgs : EventArgs
+{
+    public Guid readerId;
+    public ReaderSelectedEventArgs(Guid readerId)
+    {
+        this.readerId = readerId;
+    }
+
+}
