@@ -1,0 +1,43 @@
+using System;
+using System.Text;
+using OBMETRO.Configuration;
+using OBMETRO.Logging;
+using OBMETRO.Net.Proxy;
+using OBMETRO.Security.Cryptography.ApiKeys;
+using OBMETRO.Security.Cryptography.Checksums;
+
+/// <summary>
+/// Shows the libraries at work: Example TEXT USER [URL PROXY]
+/// </summary>
+static class Program
+{
+    static void Main(string[] args)
+    {
+        if (args.Length < 2)
+        {
+            Console.WriteLine("usage: Example TEXT USER [URL PROXY]");
+            return;
+        }
+        string text = args[0], user = args[1];
+
+        string key = ApiKey.Create();
+        string userKey = ApiKey.Create(user);
+        Console.WriteLine("API key {0} valid: {1}", key, ApiKey.Validate(key));
+        Console.WriteLine("API key for {0}: {1} valid: {2}, valid for {0}x: {3}", user, userKey, ApiKey.Validate(userKey, user), ApiKey.Validate(userKey, user + "x"));
+
+        byte[] bytes = Encoding.ASCII.GetBytes(text);
+        Console.WriteLine("CRC16 {0:X4}  CCITT {1:X4}  CRC32 {2}", CRC16.ComputeChecksum(bytes), CRC16.ComputeChecksumCcitt(bytes), CRC32.ComputeChecksum(bytes));
+
+        Console.WriteLine("StationName setting: {0}", AppSettings.Get<string>("StationName"));
+        Console.WriteLine("Store connection string: {0}", ConnectionStrings.Get("Store"));
+
+        Log.ToFile(text);
+        Console.WriteLine("Logged the text to the day's file");
+
+        if (args.Length >= 4)
+        {
+            var proxy = new Proxy(args[3]);
+            Console.WriteLine("{0} usable through {1}: {2}, asks for authentication: {3}", args[2], args[3], proxy.IsProxyUsableFor(args[2]), proxy.RequiresAuthenticationFor(args[2]));
+        }
+    }
+}
