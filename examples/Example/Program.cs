@@ -10,7 +10,7 @@ using OBMETRO.SmartCard.Communication.API;
 using PCSC;
 
 /// <summary>
-/// Shows the libraries at work: Example TEXT USER [URL PROXY]
+/// Shows the libraries at work: Example TEXT USER [URL PROXY], or Example sync URL
 /// </summary>
 static class Program
 {
@@ -18,7 +18,12 @@ static class Program
     {
         if (args.Length < 2)
         {
-            Console.WriteLine("usage: Example TEXT USER [URL PROXY]");
+            Console.WriteLine("usage: Example TEXT USER [URL PROXY], or Example sync URL");
+            return;
+        }
+        if (args[0] == "sync")
+        {
+            Sync.Run(args[1]);
             return;
         }
         string text = args[0], user = args[1];

@@ -109,7 +109,8 @@ namespace PCSC
     /// <summary>
     /// A card with an ATR, a serial number and applets, each applet a list of datastores numbered
     /// from 1. It answers SELECT by AID, READ BINARY and UPDATE BINARY on the selected applet's
-    /// datastore P1 at offset P2, and GET DATA with its serial number.
+    /// datastore P1 at offset P2 (the datastore then ends after what was written), and GET DATA
+    /// with its serial number.
     /// </summary>
     public class VirtualCard
     {
@@ -164,9 +165,7 @@ namespace PCSC
                     byte[] store = selected[p1 - 1];
                     if (apdu[1] == 0xD6)
                     {
-                        var written = store.Take(p2).Concat(new byte[Math.Max(0, p2 - store.Length)]).Concat(data).ToList();
-                        written.AddRange(store.Skip(written.Count));
-                        selected[p1 - 1] = written.ToArray();
+                        selected[p1 - 1] = store.Take(p2).Concat(new byte[Math.Max(0, p2 - store.Length)]).Concat(data).ToArray();
                         return ok;
                     }
                     if (p2 > store.Length)
