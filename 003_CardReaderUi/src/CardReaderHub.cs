@@ -243,8 +243,8 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         StateChanged(obj, new ConnectionStateEventArgs()
         {
             ID = ConnectionID.ToString(),
-            NewState = obj.NewState,
-            Name = ConnectionName
+            State = obj.NewState,
+            ConnectionName = ConnectionName
         });
 
         // After an automatic reconnect the hub may have lost this client's reader list, so the

@@ -102,7 +102,7 @@ namespace CardReaderUi
             if (System.Windows.MessageBox.Show(WPFClient.Properties.Resources.CLOSE_ENABLED_HUBS, WPFClient.Properties.Resources.CLOSE_ENABLED_HUBS_TITLE,
                     System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.Yes)
             {
-                var item = AppState.clientList.Where(x => x.ConnectionID == args.ConnectionID).SingleOrDefault();
+                var item = AppState.clientList.Where(x => x.ConnectionID == args.readerId).SingleOrDefault();
                 if (item != null)
                 {
                     item.StopConnection();
