@@ -133,14 +133,15 @@ namespace OBMETRO.SmartCard.Communication
                 {
                     if (command.CommandType == "CardAccess")
                     {
-                        byte[] answer = Send(reader, BuildApdu(command.APDU));
+                        byte[] apdu = BuildApdu(command.APDU);
+                        byte[] answer = Send(reader, apdu);
                         command.ReturnCommandHex = BitConverter.ToString(answer).Replace("-", "");
                         command.ReturnCommandEncoded = Convert.ToBase64String(answer);
                         byte[][] positive = command.APDU.PositiveReturnValues == null || command.APDU.PositiveReturnValues.Length == 0
                             ? new[] { success } : command.APDU.PositiveReturnValues;
                         if (!positive.Any(value => answer.Skip(answer.Length - 2).SequenceEqual(value)))
                         {
-                            ReportError?.Invoke(this, new ReportErrorEventArgs(readerName, "The card answered " + command.ReturnCommandHex.Substring(command.ReturnCommandHex.Length - 4) + " to " + BitConverter.ToString(BuildApdu(command.APDU))));
+                            ReportError?.Invoke(this, new ReportErrorEventArgs(readerName, "The card answered " + command.ReturnCommandHex.Substring(command.ReturnCommandHex.Length - 4) + " to " + BitConverter.ToString(apdu)));
                             break;
                         }
                     }
