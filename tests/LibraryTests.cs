@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -27,6 +28,9 @@ public class LibraryTests
         string userKey = ApiKey.Create("alice");
         Assert.True(ApiKey.Validate(userKey, "alice"));
         Assert.False(ApiKey.Validate(userKey, "bob"));
+        Assert.False(ApiKey.Validate(key.Substring(0, 20)));
+        Assert.False(ApiKey.Validate(null));
+        Assert.False(ApiKey.Validate("abc", "alice"));
     }
 
     [Fact]
@@ -59,6 +63,7 @@ public class LibraryTests
     {
         string message = "logged " + Guid.NewGuid();
         Log.ToFile(message, Level.Warning);
+        Parallel.For(0, 20, i => Log.ToFile(message + " at once " + i));
 
         string name = Assembly.GetEntryAssembly() != null ? Assembly.GetEntryAssembly().FullName : AppDomain.CurrentDomain.FriendlyName;
         string file = Path.Combine(Path.Combine(@"C:\Logs", name), DateTime.UtcNow.ToString("yyyyMMdd") + ".log");
@@ -68,6 +73,7 @@ public class LibraryTests
         string[] head = text.Substring(0, at).TrimEnd().Split('\n');
         Assert.Equal("Warning", head[head.Length - 2].Trim());
         Assert.Equal(DateTime.UtcNow.Date, DateTime.Parse(head[head.Length - 1]).Date);
+        Assert.All(Enumerable.Range(0, 20), i => Assert.Contains(message + " at once " + i + Environment.NewLine, text));
     }
 
     [Fact]

@@ -51,6 +51,10 @@ namespace OBMETRO.Security.Cryptography.ApiKeys
 
         public static bool Validate(string apiKey)
         {
+            if (apiKey == null || apiKey.Length < 64)
+            {
+                return false;
+            }
             var nonHashData = apiKey.Substring(0, 48);
 
             bool result = IsHashMatch(apiKey.Substring(48, 16), nonHashData);
@@ -61,6 +65,10 @@ namespace OBMETRO.Security.Cryptography.ApiKeys
         public static bool Validate(string apiKey, string userIdentifier)
         {
 
+            if (apiKey == null || apiKey.Length < 64)
+            {
+                return false;
+            }
             bool userIdentifierResult = IsHashMatch(apiKey.Substring(0, 16), userIdentifier);
             bool apiKeyResult = userIdentifierResult && Validate(apiKey);
 
