@@ -90,7 +90,10 @@ namespace OBMETRO.Logging
 
         public static void ToEventLog(string message, Level level)
         {
-            GetEventLog().WriteEntry(message, Log.GetEventLogEntryTypeFromLevel(level));
+            using (EventLog log = GetEventLog())
+            {
+                log.WriteEntry(message, Log.GetEventLogEntryTypeFromLevel(level));
+            }
         }
 
         public static void ToEventLog(string message, Level level, Exception ex)
@@ -106,6 +109,9 @@ namespace OBMETRO.Logging
         #region File
 
         private static string LogFolder = @"C:\Logs";
+
+        // Serialises the writers of this process, which open the day's file unshared.
+        private static readonly object FileLock = new object();
 
         public static void ToFile(string message)
         {
@@ -144,20 +150,29 @@ namespace OBMETRO.Logging
                 Directory.CreateDirectory(dir.FullName);
             }
 
-            StreamWriter writer = null;
-            // File.AppendText also creates a missing file, so both branches end up appending.
-            if (File.Exists(file.FullName))
+            lock (FileLock)
             {
-                writer = File.AppendText(file.FullName);
-            }
-            else
-            {
-                writer = File.CreateText(file.FullName);
-            }
+                StreamWriter writer = null;
+                // File.AppendText also creates a missing file, so both branches end up appending.
+                if (File.Exists(file.FullName))
+                {
+                    writer = File.AppendText(file.FullName);
+                }
+                else
+                {
+                    writer = File.CreateText(file.FullName);
+                }
 
-            writer.WriteLine(message);
-            writer.Flush();
-            writer.Close();
+                try
+                {
+                    writer.WriteLine(message);
+                    writer.Flush();
+                }
+                finally
+                {
+                    writer.Close();
+                }
+            }
         }
 
         #endregion
