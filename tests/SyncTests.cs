@@ -140,12 +140,14 @@ public class SyncTests
         wrappers[1]["LengthIn"] = "Ag==";
         wrappers[1]["TXData"] = "PwA=";
         wrappers[1]["PositiveReturnValues"] = new JArray("kAA=", "YgA=");
+        wrappers[0]["TXData"] = "not base64";
         server.Answers["CardInserted"] = wrappers.ToString();
         server.Answers["ProcessCommandListResponse"] = "[]";
         var syncer = new SmartCardSyncer(communicator, new BRARIVELMetadata(), new ServiceConnection { Url = server.Url });
 
         List<SmartCardCommand> commands = syncer.CardInserted(new BRARIVELCardInsertedParams { CardATR = AtrHex }, SCardProtocol.T1);
         Assert.Equal("00-B0-01-00-00", commands[0].CommandHex);
+        Assert.Empty(commands[0].APDU.TXData);
         Assert.Equal("00-A4-04-00-02-3F-00-00", commands[1].CommandHex);
         Assert.Equal(Convert.ToBase64String(new byte[] { 0x00, 0xA4, 0x04, 0x00, 0x02, 0x3F, 0x00, 0x00 }), commands[1].CommandEncoded);
         Assert.Equal(new byte[] { 0x3F, 0x00 }, commands[1].APDU.TXData);

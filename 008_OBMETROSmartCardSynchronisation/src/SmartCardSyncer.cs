@@ -153,6 +153,7 @@ namespace OBMETRO.SmartCard.Synchronisation
                     }
                 }
 
+                processName.Dispose();
             }
         }
 
@@ -187,16 +188,15 @@ namespace OBMETRO.SmartCard.Synchronisation
                         }
 
                         byte[] txData = null;
-                        // A TXData string that is not valid base64 is treated as "no data". A null
-                        // TXData throws here too and is caught, but it then throws again in the
-                        // APDU initialiser further down.
+                        // A TXData string that is missing or not valid base64 is treated as "no
+                        // data", here and in the APDU initialiser further down.
                         try
                         {
                             txData = Convert.FromBase64String(brarivelCommand.TXData);
                         }
                         catch (Exception ex)
                         {
-
+                            brarivelCommand.TXData = string.Empty;
                         }
                         if (txData != null)
                         {
