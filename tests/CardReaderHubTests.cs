@@ -30,7 +30,7 @@ public class CardReaderHubTests : IDisposable
     {
         JObject tokens = JObject.Parse(new WebClient().UploadString(hub.Url + "oauth/token", "grant_type=password&username=card&password=pin"));
         var client = new CardReaderHub(Guid.NewGuid(), "AutoConnect", hub.Url, "Test connection", (string)tokens["access_token"], (string)tokens["refresh_token"], DateTime.Now.AddHours(1), null, null);
-        client.AddLogMessage((s, e) => { });
+        client.AddLogMessage((s, e) => events.Add(e));
         client.AddStateChanged((s, e) => events.Add(e));
         client.AddCommandsReceived((s, e) => events.Add(e));
         client.AddReaderCommandReceived((s, e) => events.Add(e));
@@ -161,5 +161,23 @@ public class CardReaderHubTests : IDisposable
         hub.Stop();
         WaitForState(ConnectionState.Disconnected);
         Assert.False(client.IsMonitoring);
+
+        while (Next<LogMessageEventArgs>().Message != "Connection Closed!")
+        {
+        }
+        Thread.Sleep(500);
+        client.ClearTokens();
+        client.ReportMessage("Test connection", "after closing");
+    }
+
+    [Fact]
+    public void RefreshAccessTokenSendsTheRefreshTokenFormEncoded()
+    {
+        var server = new JsonServer();
+        server.Answers["token"] = "{\"access_token\":\"a\",\"refresh_token\":\"r\",\"expires_in\":\"3600\"}";
+        var client = new CardReaderHub(Guid.NewGuid(), "AutoConnect", server.Url + "/", "", null, "a+b/c=", null, null, null);
+        client.AddLogMessage((s, e) => { });
+        client.RefreshAccessToken();
+        Assert.EndsWith("&refresh_token=a%2Bb%2Fc%3D", server.Posted["token"]);
     }
 }

@@ -362,13 +362,17 @@ public sealed class CardReaderHub : INotifyPropertyChanged
     /// </summary>
     private void SetAccessToken()
     {
-        if (connection.Headers.ContainsKey("Authorization"))
-        {
-            connection.Headers.Remove("Authorization");
-        }
         try
         {
-            RefreshAccessToken();
+            if (connection.Headers.ContainsKey("Authorization"))
+            {
+                connection.Headers.Remove("Authorization");
+            }
+            if (!RefreshAccessToken())
+            {
+                StopConnection();
+                return;
+            }
             connection.Headers.Add("Authorization", "Bearer " + _accessToken);
             LogMessage(this, new LogMessageEventArgs(ConnectionName, "SetAccessToken with new accessToken..."));
         }
@@ -699,10 +703,15 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         request.ContentType = "application/x-www-form-urlencoded";
         request.CookieContainer = new CookieContainer();
 
-        // The refresh token is appended without URL escaping.
-        var text = @"grant_type=refresh_token&connectionID=" + ConnectionID + @"&refresh_token=" + _refreshToken;
+        var text = @"grant_type=refresh_token&connectionID=" + ConnectionID + @"&refresh_token=" + Uri.EscapeDataString(_refreshToken ?? string.Empty);
         try
         {
+            if (_proxyUsername != string.Empty && _proxyUsername != null && _proxyPassword != string.Empty && _proxyPassword != null)
+            {
+                WebProxy proxy = new WebProxy(_hubURL);
+                proxy.Credentials = new NetworkCredential(_proxyUsername, _proxyPassword);
+                request.Proxy = proxy;
+            }
             var bytes = Encoding.UTF8.GetBytes(text);
             request.ContentLength = bytes.Length;
             using (var reqStream = request.GetRequestStream())

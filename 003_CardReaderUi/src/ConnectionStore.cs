@@ -96,12 +96,11 @@ public sealed class ConnectionStore
     {
         try
         {
-            if (File.Exists(folderPath))
+            // The old file is deleted first, because OpenOrCreate does not truncate.
+            if (File.Exists(folderPath + fileName))
             {
-                File.Delete(folderPath);
+                File.Delete(folderPath + fileName);
             }
-            // OpenOrCreate does not truncate, so a shorter payload leaves old trailing bytes after
-            // the new data.
             using (Stream file = File.Open(folderPath + fileName, FileMode.OpenOrCreate))
             {
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bin = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();

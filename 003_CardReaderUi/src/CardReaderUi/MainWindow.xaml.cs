@@ -160,7 +160,7 @@ namespace CardReaderUi
             info.Arguments = "Page=StartUpError";
             if (login != null && password != null)
             {
-                info.Arguments += (string.Format("&Username={0}&Password={1}", login, password));
+                info.Arguments += (string.Format("&Username={0}", login));
             }
             info.ErrorDialog = false;
             Process.Start(info);
@@ -176,9 +176,8 @@ namespace CardReaderUi
                     using (StreamReader reader = new StreamReader("hub.cfg"))
                     {
                         // hub.cfg holds URLs separated by '|'. If any entry is not an absolute
-                        // well-formed URI, the exception is swallowed by the catch below and the
-                        // list gathered so far is returned, which still includes the bad entry. A
-                        // trailing '|' produces an empty entry, which fails this check.
+                        // well-formed URI, the catch below returns an empty list, as if there were
+                        // no hub.cfg. A trailing '|' produces an empty entry, which fails this check.
                         hubURLs = reader.ReadToEnd().Split('|').ToList();
                         foreach (string hubUrl in hubURLs)
                         {
@@ -193,15 +192,15 @@ namespace CardReaderUi
             }
             catch (Exception)
             {
+                hubURLs = new List<string>();
             }
             return hubURLs;
         }
 
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Closing the window only hides it to the tray. Exit_Click sets mustClose first, and
-            // the process then ends through Environment.Exit, so the lines after Close in
-            // Exit_Click never run.
+            // Closing the window only hides it to the tray. Exit_Click sets mustClose and removes
+            // the tray icon first, and the process then ends through Environment.Exit.
             if (!this.mustClose)
             {
                 e.Cancel = true;
@@ -247,9 +246,9 @@ namespace CardReaderUi
         private void Exit_Click()
         {
             this.mustClose = true;
-            this.Close();
             this.nIcon.Dispose();
             this.nIcon = null;
+            this.Close();
         }
 
         private void LaunchWPFClient_Click()
@@ -528,7 +527,10 @@ namespace CardReaderUi
                 this.RequestAppletData(Guid.Parse(args.ReaderId), args.PrimaryApplet, args.SecondaryApplet, args.ThirdApplet);
                 return;
             }
+            // Reporting clears the slot, but it still belongs to the request in progress.
+            string activeHubID = this.activeProcessingHubID;
             this.ReportCommunicatorError(this, new ReportErrorEventArgs(readerName, "Card reader is busy.", null));
+            this.activeProcessingHubID = activeHubID;
         }
 
         private void OnReaderCommandReceived(object sender, CardDataErrorEventArgs args)
@@ -544,7 +546,10 @@ namespace CardReaderUi
                 this.CommandHandler(Guid.Parse(args.HubId), Guid.Parse(args.ReaderId), args.Commands);
                 return;
             }
+            // Reporting clears the slot, but it still belongs to the request in progress.
+            string activeHubID = this.activeProcessingHubID;
             this.ReportCommunicatorError(this, new ReportErrorEventArgs(readerName, "Card reader is busy.", null));
+            this.activeProcessingHubID = activeHubID;
         }
 
         private void AttemptReconnect()
@@ -564,7 +569,7 @@ namespace CardReaderUi
 
         private void TrayIconToolTipReport(object sender, ElapsedEventArgs args)
         {
-            this.UpdateTrayIconToolTip();
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(this.UpdateTrayIconToolTip));
         }
 
         private void ConnectToDisconnectedClients(object sender, ElapsedEventArgs args)
@@ -617,6 +622,12 @@ namespace CardReaderUi
 
         private void CardRemovedHandler(object sender, CardStatusEventArgs args)
         {
+            // Clearing the ATR text and serial number means commands that arrive after a removal
+            // cannot reuse the identity of the previous card, and the hubs are sent the reader
+            // record without them.
+            this.readerInfo.First(x => x.ReaderDescription == args.ReaderName).CardATR = null;
+            this.readerInfo.First(x => x.ReaderDescription == args.ReaderName).CardSerialNumber = null;
+
             foreach (CardReaderHub client in AppState.clientList)
             {
                 if (client.IsConnected)
@@ -625,11 +636,6 @@ namespace CardReaderUi
                 }
             }
 
-            // Clearing the ATR text and serial number means commands that arrive after a removal
-            // cannot reuse the identity of the previous card. The hubs were sent the reader record
-            // just before this, while these values were still set.
-            this.readerInfo.First(x => x.ReaderDescription == args.ReaderName).CardATR = null;
-            this.readerInfo.First(x => x.ReaderDescription == args.ReaderName).CardSerialNumber = null;
             // Removing a card also cancels any in-flight hub request and resets the command mode,
             // so a later request is not refused as busy.
             this.activeProcessingHubID = null;
