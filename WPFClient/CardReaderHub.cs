@@ -652,14 +652,14 @@ public sealed class CardReaderHub : INotifyPropertyChanged
                     refreshToken = responseData["refresh_token"];
                     validTo = validToDt;
 
-                    // The store's second and third texts hold the access and refresh tokens, and
-                    // its timestamp holds the expiry. All other fields are passed back unchanged.
+                    // The store takes the new tokens and expiry. All other fields are passed back
+                    // unchanged.
                     connection = ConnectionStore.GetInstance().FindConnection(ConnectionID);
-                    connection.SetSecondText(accessToken);
-                    connection.SetThirdText(refreshToken);
-                    connection.SetTimestamp(validToDt);
+                    connection.SetAccessToken(accessToken);
+                    connection.SetRefreshToken(refreshToken);
+                    connection.SetAccessTokenValidTo(validToDt);
 
-                    ConnectionStore.GetInstance().UpdateConnection(connection.ConnectionID, connection.ConnectionName, connection.GetFirstText(), connection.GetFlag(), connection.GetSecondText(), connection.GetTimestamp(), connection.GetThirdText(), connection.GetFourthText(), connection.GetFifthText());
+                    ConnectionStore.GetInstance().UpdateConnection(connection.ConnectionID, connection.ConnectionName, connection.GetHubURL(), connection.GetFlag(), connection.GetAccessToken(), connection.GetAccessTokenValidTo(), connection.GetRefreshToken(), connection.GetProxyUsername(), connection.GetProxyPassword());
 
                 }
             }
@@ -730,11 +730,11 @@ public sealed class CardReaderHub : INotifyPropertyChanged
                     _accessTokenValidTo = validToDt;
 
                     var connection = ConnectionStore.GetInstance().FindConnection(ConnectionID);
-                    connection.SetSecondText(_accessToken);
-                    connection.SetThirdText(_refreshToken);
-                    connection.SetTimestamp(validToDt);
+                    connection.SetAccessToken(_accessToken);
+                    connection.SetRefreshToken(_refreshToken);
+                    connection.SetAccessTokenValidTo(validToDt);
 
-                    ConnectionStore.GetInstance().UpdateConnection(connection.ConnectionID, connection.ConnectionName, connection.GetFirstText(), connection.GetFlag(), connection.GetSecondText(), connection.GetTimestamp(), connection.GetThirdText(), connection.GetFourthText(), connection.GetFifthText());
+                    ConnectionStore.GetInstance().UpdateConnection(connection.ConnectionID, connection.ConnectionName, connection.GetHubURL(), connection.GetFlag(), connection.GetAccessToken(), connection.GetAccessTokenValidTo(), connection.GetRefreshToken(), connection.GetProxyUsername(), connection.GetProxyPassword());
 
                 }
             }

@@ -41,20 +41,20 @@ public sealed class ConnectionStore
         return instance;
     }
 
-    public void AddConnection(Guid guid, string text, string text2, string text3, string text4)
+    public void AddConnection(Guid guid, string connectionName, string hubURL, string proxyUsername, string proxyPassword)
     {
         ConnectionData item = new ConnectionData
         {
             ConnectionID = guid,
-            ConnectionName = text
+            ConnectionName = connectionName
         };
-        item.SetFirstText(text2);
+        item.SetHubURL(hubURL);
         item.SetFlag(true);
-        item.SetSecondText(String.Empty);
-        item.SetTimestamp(null);
-        item.SetThirdText(String.Empty);
-        item.SetFourthText(text3);
-        item.SetFifthText(text4);
+        item.SetAccessToken(String.Empty);
+        item.SetAccessTokenValidTo(null);
+        item.SetRefreshToken(String.Empty);
+        item.SetProxyUsername(proxyUsername);
+        item.SetProxyPassword(proxyPassword);
         connections.Add(item);
         Save();
     }
@@ -63,17 +63,17 @@ public sealed class ConnectionStore
     /// The connection must exist; SingleOrDefault returns null for an unknown guid and the first
     /// setter then throws, and duplicate ids throw InvalidOperationException.
     /// </summary>
-    public void UpdateConnection(Guid guid, string text, string text2, bool text3, string text4, DateTime? text5, String text6, string text7, string text8)
+    public void UpdateConnection(Guid guid, string connectionName, string hubURL, bool flag, string accessToken, DateTime? accessTokenValidTo, String refreshToken, string proxyUsername, string proxyPassword)
     {
         var connection = connections.Where(a => a.ConnectionID == guid).SingleOrDefault();
-        connection.SetSecondText(text4);
-        connection.SetTimestamp(text5);
-        connection.ConnectionName = text;
-        connection.SetFirstText(text2);
-        connection.SetThirdText(text6);
-        connection.SetFlag(text3);
-        connection.SetFourthText(text7);
-        connection.SetFifthText(text8);
+        connection.SetAccessToken(accessToken);
+        connection.SetAccessTokenValidTo(accessTokenValidTo);
+        connection.ConnectionName = connectionName;
+        connection.SetHubURL(hubURL);
+        connection.SetRefreshToken(refreshToken);
+        connection.SetFlag(flag);
+        connection.SetProxyUsername(proxyUsername);
+        connection.SetProxyPassword(proxyPassword);
         Save();
     }
 

@@ -297,8 +297,8 @@ namespace CardReaderUi
                 foreach (ConnectionData connection in ConnectionStore.GetInstance().GetConnections())
                 {
                     client = null;
-                    client = new CardReaderHub(connection.ConnectionID, "AutoConnect", connection.GetFirstText(), connection.ConnectionName, connection.GetSecondText(),
-                        connection.GetThirdText(), connection.GetTimestamp(), connection.GetFourthText(), connection.GetFifthText());
+                    client = new CardReaderHub(connection.ConnectionID, "AutoConnect", connection.GetHubURL(), connection.ConnectionName, connection.GetAccessToken(),
+                        connection.GetRefreshToken(), connection.GetAccessTokenValidTo(), connection.GetProxyUsername(), connection.GetProxyPassword());
 
                     client.AddCommandsReceived(this.OnCommandsReceived);
                     client.AddAppletMetadataChanged(this.OnAppletMetadataChanged);

@@ -3,9 +3,8 @@ using System;
 namespace WPFClient.Data
 {
     /// <summary>
-    /// One stored hub connection: the hub URL (first text), the access and refresh tokens (second
-    /// and third), the proxy user and password (fourth and fifth), a flag and the access token's
-    /// expiry (timestamp).
+    /// One stored hub connection: the hub URL, the access and refresh tokens, the proxy user and
+    /// password, a flag and the access token's expiry. The stored form is these fields by name.
     /// </summary>
     [Serializable]
     public sealed class ConnectionData
@@ -21,19 +20,19 @@ namespace WPFClient.Data
         public Guid ConnectionID { get; set; }
         public string ConnectionName { get; set; }
 
-        public string GetFirstText() { return this.firstText; }
-        public void SetFirstText(string value) { this.firstText = value; }
-        public string GetSecondText() { return this.secondText; }
-        public void SetSecondText(string value) { this.secondText = value; }
-        public string GetThirdText() { return this.thirdText; }
-        public void SetThirdText(string value) { this.thirdText = value; }
-        public string GetFourthText() { return this.fourthText; }
-        public void SetFourthText(string value) { this.fourthText = value; }
-        public string GetFifthText() { return this.fifthText; }
-        public void SetFifthText(string value) { this.fifthText = value; }
+        public string GetHubURL() { return this.firstText; }
+        public void SetHubURL(string value) { this.firstText = value; }
+        public string GetAccessToken() { return this.secondText; }
+        public void SetAccessToken(string value) { this.secondText = value; }
+        public string GetRefreshToken() { return this.thirdText; }
+        public void SetRefreshToken(string value) { this.thirdText = value; }
+        public string GetProxyUsername() { return this.fourthText; }
+        public void SetProxyUsername(string value) { this.fourthText = value; }
+        public string GetProxyPassword() { return this.fifthText; }
+        public void SetProxyPassword(string value) { this.fifthText = value; }
         public bool GetFlag() { return this.flag; }
         public void SetFlag(bool value) { this.flag = value; }
-        public DateTime? GetTimestamp() { return this.timestamp; }
-        public void SetTimestamp(DateTime? value) { this.timestamp = value; }
+        public DateTime? GetAccessTokenValidTo() { return this.timestamp; }
+        public void SetAccessTokenValidTo(DateTime? value) { this.timestamp = value; }
     }
 }
