@@ -68,69 +68,69 @@ public sealed class CardReaderHub : INotifyPropertyChanged
     #endregion
 
     #region Handlers
-    private event NodeEventHandler CommandsReceived;
-    private event SessionEventHandler ReaderCommandReceived;
-    private event ChangeEventHandler AppletMetadataChanged;
-    private event MessageEventHandler MonitoringChanged;
-    private event StatusEventHandler LogMessage;
-    private event ResultEventHandler StateChanged;
+    private event CommandsEventHandler CommandsReceived;
+    private event ReaderCommandEventHandler ReaderCommandReceived;
+    private event AppletMetadataChangedEventHandler AppletMetadataChanged;
+    private event MonitoringChangedEventHandler MonitoringChanged;
+    private event LogMessageEventHandler LogMessage;
+    private event ConnectionStateEventHandler StateChanged;
 
-    public void AddCommandsReceived(NodeEventHandler handler)
+    public void AddCommandsReceived(CommandsEventHandler handler)
     {
         CommandsReceived += handler;
     }
 
-    public void RemoveCommandsReceived(NodeEventHandler handler)
+    public void RemoveCommandsReceived(CommandsEventHandler handler)
     {
         CommandsReceived -= handler;
     }
 
-    public void AddReaderCommandReceived(SessionEventHandler handler)
+    public void AddReaderCommandReceived(ReaderCommandEventHandler handler)
     {
         ReaderCommandReceived += handler;
     }
 
-    public void RemoveReaderCommandReceived(SessionEventHandler handler)
+    public void RemoveReaderCommandReceived(ReaderCommandEventHandler handler)
     {
         ReaderCommandReceived -= handler;
     }
 
-    public void AddAppletMetadataChanged(ChangeEventHandler handler)
+    public void AddAppletMetadataChanged(AppletMetadataChangedEventHandler handler)
     {
         AppletMetadataChanged += handler;
     }
 
-    public void RemoveAppletMetadataChanged(ChangeEventHandler handler)
+    public void RemoveAppletMetadataChanged(AppletMetadataChangedEventHandler handler)
     {
         AppletMetadataChanged -= handler;
     }
 
-    public void AddMonitoringChanged(MessageEventHandler handler)
+    public void AddMonitoringChanged(MonitoringChangedEventHandler handler)
     {
         MonitoringChanged += handler;
     }
 
-    public void RemoveMonitoringChanged(MessageEventHandler handler)
+    public void RemoveMonitoringChanged(MonitoringChangedEventHandler handler)
     {
         MonitoringChanged -= handler;
     }
 
-    public void AddLogMessage(StatusEventHandler handler)
+    public void AddLogMessage(LogMessageEventHandler handler)
     {
         LogMessage += handler;
     }
 
-    public void RemoveLogMessage(StatusEventHandler handler)
+    public void RemoveLogMessage(LogMessageEventHandler handler)
     {
         LogMessage -= handler;
     }
 
-    public void AddStateChanged(ResultEventHandler handler)
+    public void AddStateChanged(ConnectionStateEventHandler handler)
     {
         StateChanged += handler;
     }
 
-    public void RemoveStateChanged(ResultEventHandler handler)
+    public void RemoveStateChanged(ConnectionStateEventHandler handler)
     {
         StateChanged -= handler;
     }
@@ -148,7 +148,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         if (this.AppletMetadataChanged != null) this.AppletMetadataChanged(this, e);
     }
 
-    protected void OnReaderCommandReceived(CardDataErrorEventArgs e)
+    protected void OnReaderCommandReceived(ReaderCommandEventArgs e)
     {
         if (this.ReaderCommandReceived != null) this.ReaderCommandReceived(this, e);
     }
@@ -551,7 +551,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         if (MonitoringChanged != null)
         {
             IsMonitoring = newStatus;
-            MonitoringChanged(this, new MessageEventArgs(newStatus));
+            MonitoringChanged(this, new MonitoringChangedEventArgs(newStatus));
         }
     }
 
@@ -562,7 +562,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
 
     private void ProxyUpdateCommand(string clientID, List<OBMETRO.SmartCard.Communication.API.SmartCardCommand> commands)
     {
-        ReaderCommandReceived(this, new CardDataErrorEventArgs(connection.ConnectionId, _connectionName, clientID, commands));
+        ReaderCommandReceived(this, new ReaderCommandEventArgs(connection.ConnectionId, _connectionName, clientID, commands));
     }
 
     private void ProxyReceiveCommandExecuted(string clientID, List<OBMETRO.SmartCard.Communication.API.SmartCardCommand> commands)

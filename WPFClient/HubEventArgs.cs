@@ -3,13 +3,13 @@ using OBMETRO.SmartCard.Communication.API;
 using System;
 using System.Collections.Generic;
 
-public delegate void NodeEventHandler(object sender, CommandsEventArgs args);
-public delegate void SessionEventHandler(object sender, CardDataErrorEventArgs args);
-public delegate void ChangeEventHandler(object sender, AppletMetadataChangedEventArgs args);
-public delegate void MessageEventHandler(object sender, MessageEventArgs args);
-public delegate void StatusEventHandler(object sender, LogMessageEventArgs args);
-public delegate void ResultEventHandler(object sender, ConnectionStateEventArgs args);
-public delegate void DataEventHandler(object sender, ReaderSelectedEventArgs args);
+public delegate void CommandsEventHandler(object sender, CommandsEventArgs args);
+public delegate void ReaderCommandEventHandler(object sender, ReaderCommandEventArgs args);
+public delegate void AppletMetadataChangedEventHandler(object sender, AppletMetadataChangedEventArgs args);
+public delegate void MonitoringChangedEventHandler(object sender, MonitoringChangedEventArgs args);
+public delegate void LogMessageEventHandler(object sender, LogMessageEventArgs args);
+public delegate void ConnectionStateEventHandler(object sender, ConnectionStateEventArgs args);
+public delegate void ReaderSelectedEventHandler(object sender, ReaderSelectedEventArgs args);
 
 /// <summary>
 /// A hub's log message, titled with the connection's name.
@@ -39,9 +39,9 @@ public sealed class ConnectionStateEventArgs : EventArgs
 /// <summary>
 /// Whether a hub wants the readers monitored.
 /// </summary>
-public sealed class MessageEventArgs : EventArgs
+public sealed class MonitoringChangedEventArgs : EventArgs
 {
-    public MessageEventArgs(bool enabled)
+    public MonitoringChangedEventArgs(bool enabled)
     {
         this.Enabled = enabled;
     }
@@ -52,9 +52,9 @@ public sealed class MessageEventArgs : EventArgs
 /// <summary>
 /// Commands a hub sends for one of its readers.
 /// </summary>
-public sealed class CardDataErrorEventArgs : EventArgs
+public sealed class ReaderCommandEventArgs : EventArgs
 {
-    public CardDataErrorEventArgs(string hubId, string hubName, string readerId, List<SmartCardCommand> commands)
+    public ReaderCommandEventArgs(string hubId, string hubName, string readerId, List<SmartCardCommand> commands)
     {
         this.HubId = hubId;
         this.HubName = hubName;

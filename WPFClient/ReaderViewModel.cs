@@ -13,7 +13,7 @@ using System.Windows.Input;
 public sealed class ReaderViewModel : INotifyPropertyChanged
 {
     #region ReaderViewModel
-    DataEventHandler ReaderNotif;
+    ReaderSelectedEventHandler ReaderNotif;
     PropertyChangedEventHandler PropertyChangedNotif;
     ObservableCollection<ReaderState> _Readers = new ObservableCollection<ReaderState>();
     ObservableCollection<CardReaderHub> _Connections = new ObservableCollection<CardReaderHub>();
@@ -33,17 +33,17 @@ public sealed class ReaderViewModel : INotifyPropertyChanged
     /// Lock-free subscribe: retries the combine until no other thread swapped the delegate between
     /// the read and the CompareExchange.
     /// </summary>
-    public void AddReaderHandler(DataEventHandler action)
+    public void AddReaderHandler(ReaderSelectedEventHandler action)
     {
-        DataEventHandler handler = ReaderNotif;
+        ReaderSelectedEventHandler handler = ReaderNotif;
 
-        DataEventHandler oldHandler;
+        ReaderSelectedEventHandler oldHandler;
 
         do
         {
             oldHandler = handler;
 
-            DataEventHandler newHandler = (DataEventHandler)Delegate.Combine(oldHandler, action);
+            ReaderSelectedEventHandler newHandler = (ReaderSelectedEventHandler)Delegate.Combine(oldHandler, action);
             handler = System.Threading.Interlocked.CompareExchange(ref ReaderNotif, newHandler, oldHandler);
 
         } while (handler != oldHandler);
@@ -53,17 +53,17 @@ public sealed class ReaderViewModel : INotifyPropertyChanged
     /// Same retry loop as AddReaderHandler; removing a handler that was never added leaves the list
     /// unchanged.
     /// </summary>
-    public void RemoveReaderHandler(DataEventHandler action)
+    public void RemoveReaderHandler(ReaderSelectedEventHandler action)
     {
-        DataEventHandler handler = ReaderNotif;
+        ReaderSelectedEventHandler handler = ReaderNotif;
 
-        DataEventHandler oldHandler;
+        ReaderSelectedEventHandler oldHandler;
 
         do
         {
             oldHandler = handler;
 
-            DataEventHandler newHandler = (DataEventHandler)Delegate.Remove(oldHandler, action);
+            ReaderSelectedEventHandler newHandler = (ReaderSelectedEventHandler)Delegate.Remove(oldHandler, action);
             handler = System.Threading.Interlocked.CompareExchange(ref ReaderNotif, newHandler, oldHandler);
 
         } while (handler != oldHandler);

@@ -133,7 +133,7 @@ public class CardReaderHubTests : IDisposable
         string readerId = reader.ReaderID.ToString();
 
         hub.CallClient("updateCommand", readerId, commands);
-        CardDataErrorEventArgs update = Next<CardDataErrorEventArgs>();
+        ReaderCommandEventArgs update = Next<ReaderCommandEventArgs>();
         Assert.Equal(readerId, update.ReaderId);
         Assert.Equal("Test connection", update.HubName);
         Guid.Parse(update.HubId);
@@ -155,7 +155,7 @@ public class CardReaderHubTests : IDisposable
         Assert.Equal(new byte[] { 1 }, applets.ThirdApplet.DataStores);
 
         hub.CallClient("receiveMonitoringStatus", true);
-        Assert.True(Next<MessageEventArgs>().Enabled);
+        Assert.True(Next<MonitoringChangedEventArgs>().Enabled);
         Assert.True(client.IsMonitoring);
 
         hub.Stop();

@@ -26,7 +26,7 @@ public class ReaderViewModelTests
     {
         var model = new ReaderViewModel();
         var received = new List<Guid>();
-        DataEventHandler handler = (s, e) => received.Add(e.readerId);
+        ReaderSelectedEventHandler handler = (s, e) => received.Add(e.readerId);
         model.AddReaderHandler(handler);
         Guid id = Guid.NewGuid();
         model.deleteCommand.Execute(id);

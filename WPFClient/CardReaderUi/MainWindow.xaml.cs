@@ -70,7 +70,7 @@ namespace CardReaderUi
                 this.Closing += this.MainWindow_Closing;
 
                 this.DataContext = this.mainWindowData;
-                this.mainWindowData.AddReaderHandler(new DataEventHandler(this.CloseConnection));
+                this.mainWindowData.AddReaderHandler(new ReaderSelectedEventHandler(this.CloseConnection));
                 this.communicator = new SmartCardCommunicator()
                 {
                     CommunicatorReady = this.ConnectToDatabaseURLs,
@@ -305,7 +305,7 @@ namespace CardReaderUi
                     client.AddReaderCommandReceived(this.OnReaderCommandReceived);
                     client.AddLogMessage(this.OnLogMessage);
                     client.AddStateChanged(this.UpdateConnectionClientState);
-                    client.AddMonitoringChanged(this.ConnectionClickHandler);
+                    client.AddMonitoringChanged(this.OnMonitoringChanged);
 
                     // Each CardReaderHub is newly constructed, so Contains only prevents a
                     // duplicate if the type defines its own equality.
@@ -329,7 +329,7 @@ namespace CardReaderUi
             }
         }
 
-        private void ConnectionClickHandler(object sender, MessageEventArgs args)
+        private void OnMonitoringChanged(object sender, MonitoringChangedEventArgs args)
         {
             if (args.Enabled)
             {
@@ -533,7 +533,7 @@ namespace CardReaderUi
             this.activeProcessingHubID = activeHubID;
         }
 
-        private void OnReaderCommandReceived(object sender, CardDataErrorEventArgs args)
+        private void OnReaderCommandReceived(object sender, ReaderCommandEventArgs args)
         {
             string readerName = this.readerInfo.Where(x => x.ReaderID == Guid.Parse(args.ReaderId)).Select(x => x.ReaderDescription).Single();
             if (this.showNotifications)
@@ -866,7 +866,7 @@ namespace CardReaderUi
                     newClient.AddReaderCommandReceived(this.OnReaderCommandReceived);
                     newClient.AddLogMessage(this.OnLogMessage);
                     newClient.AddStateChanged(this.UpdateConnectionClientState);
-                    newClient.AddMonitoringChanged(this.ConnectionClickHandler);
+                    newClient.AddMonitoringChanged(this.OnMonitoringChanged);
 
                     //Add client to our central store and our control data.
                     ConnectionStore.GetInstance().AddConnection(newClient.ConnectionID, newClient.ConnectionName, newClient.HubURL, loginInfo, passwordInfo);
