@@ -3,22 +3,22 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Carries a reader's name, id and status together with the commands addressed to it; the fields
-/// are public and mutable.
+/// Carries a hub's id and name and a reader's id together with the commands addressed to it; the
+/// fields are public and mutable.
 /// </summary>
 public sealed class CommandsEventArgs : EventArgs
 {
-    public string readerName;
+    public string hubId;
+    public string hubName;
     public string readerId;
-    public string status;
 
     public List<SmartCardCommand> commands;
 
-    public CommandsEventArgs(string readerName, string readerId, string status, List<SmartCardCommand> commands)
+    public CommandsEventArgs(string hubId, string hubName, string readerId, List<SmartCardCommand> commands)
     {
-        this.readerName = readerName;
+        this.hubId = hubId;
+        this.hubName = hubName;
         this.readerId = readerId;
-        this.status = status;
         this.commands = commands;
     }
 }

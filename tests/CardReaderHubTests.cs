@@ -141,9 +141,9 @@ public class CardReaderHubTests : IDisposable
 
         hub.CallClient("receiveCommandExecuted", readerId, commands);
         CommandsEventArgs executed = Next<CommandsEventArgs>();
-        Assert.Equal(readerId, executed.status);
-        Assert.Equal("Test connection", executed.readerId);
-        Assert.Equal(update.HubId, executed.readerName);
+        Assert.Equal(readerId, executed.readerId);
+        Assert.Equal("Test connection", executed.hubName);
+        Assert.Equal(update.HubId, executed.hubId);
         Assert.Equal("CardAccess", executed.commands[0].CommandType);
 
         hub.CallClient("receiveApplets", readerId, applet, null, applet);

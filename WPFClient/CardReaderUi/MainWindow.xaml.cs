@@ -29,7 +29,7 @@ namespace CardReaderUi
         private Timer reconnectTimer;
         private Timer reportingTimer;
 
-        private string activeProcessingHubID;
+        private string activeProcessingHubName;
 
         private readonly SmartCardCommunicator communicator;
 
@@ -363,21 +363,18 @@ namespace CardReaderUi
 
         private void OnCommandsReceived(object sender, CommandsEventArgs args)
         {
-            // Single throws if the GUID parsed from status matches no known reader or matches more
-            // than one.
-            string readerName = this.readerInfo.Where(x => x.ReaderID == Guid.Parse(args.status)).Select(x => x.ReaderDescription).Single();
+            // Single throws if the GUID parsed from readerId matches no known reader or matches
+            // more than one.
+            string readerName = this.readerInfo.Where(x => x.ReaderID == Guid.Parse(args.readerId)).Select(x => x.ReaderDescription).Single();
             this.nIcon.ShowBalloonTip(100, "Card Command", readerName, ToolTipIcon.Info);
-            // activeProcessingHubID works as a single-slot lock. Only one hub request runs against
-            // the cards at a time, and it is cleared when results are sent, on error, or when a
-            // card is removed. Here a second request arriving while busy is ignored without any
-            // report.
-            if (this.activeProcessingHubID == null)
+            // activeProcessingHubName works as a single-slot lock. Only one hub request runs
+            // against the cards at a time, and it is cleared when results are sent, on error, or
+            // when a card is removed. Here a second request arriving while busy is ignored without
+            // any report.
+            if (this.activeProcessingHubName == null)
             {
-                this.activeProcessingHubID = args.readerId;
-                // The argument fields are passed crosswise: readerName is parsed as the hub ID,
-                // status as the reader ID, and readerId becomes the active hub name. The reader
-                // lookup above also uses status.
-                this.APDUsProcessedHandler(Guid.Parse(args.readerName), Guid.Parse(args.status), args.commands);
+                this.activeProcessingHubName = args.hubName;
+                this.APDUsProcessedHandler(Guid.Parse(args.hubId), Guid.Parse(args.readerId), args.commands);
             }
         }
 
@@ -521,16 +518,16 @@ namespace CardReaderUi
             }
             // While another hub's request is still in progress, this one is refused and "Card
             // reader is busy." is sent to every connected hub.
-            if (this.activeProcessingHubID == null)
+            if (this.activeProcessingHubName == null)
             {
-                this.activeProcessingHubID = args.HubName;
+                this.activeProcessingHubName = args.HubName;
                 this.RequestAppletData(Guid.Parse(args.ReaderId), args.PrimaryApplet, args.SecondaryApplet, args.ThirdApplet);
                 return;
             }
             // Reporting clears the slot, but it still belongs to the request in progress.
-            string activeHubID = this.activeProcessingHubID;
+            string activeHubName = this.activeProcessingHubName;
             this.ReportCommunicatorError(this, new ReportErrorEventArgs(readerName, "Card reader is busy.", null));
-            this.activeProcessingHubID = activeHubID;
+            this.activeProcessingHubName = activeHubName;
         }
 
         private void OnReaderCommandReceived(object sender, ReaderCommandEventArgs args)
@@ -540,16 +537,16 @@ namespace CardReaderUi
             {
                 this.nIcon.ShowBalloonTip(100, "Card Command", readerName, ToolTipIcon.Info);
             }
-            if (this.activeProcessingHubID == null)
+            if (this.activeProcessingHubName == null)
             {
-                this.activeProcessingHubID = args.HubName;
+                this.activeProcessingHubName = args.HubName;
                 this.CommandHandler(Guid.Parse(args.HubId), Guid.Parse(args.ReaderId), args.Commands);
                 return;
             }
             // Reporting clears the slot, but it still belongs to the request in progress.
-            string activeHubID = this.activeProcessingHubID;
+            string activeHubName = this.activeProcessingHubName;
             this.ReportCommunicatorError(this, new ReportErrorEventArgs(readerName, "Card reader is busy.", null));
-            this.activeProcessingHubID = activeHubID;
+            this.activeProcessingHubName = activeHubName;
         }
 
         private void AttemptReconnect()
@@ -638,7 +635,7 @@ namespace CardReaderUi
 
             // Removing a card also cancels any in-flight hub request and resets the command mode,
             // so a later request is not refused as busy.
-            this.activeProcessingHubID = null;
+            this.activeProcessingHubName = null;
             this.communicationState = CommandMode.NOTHING;
 
             if (this.showNotifications)
@@ -672,7 +669,7 @@ namespace CardReaderUi
             // reader for the next hub.
             ErrorReportingHolder.Client.Send(ex);
             ErrorReportingHolder.Client.Send(args.Exception);
-            this.activeProcessingHubID = null;
+            this.activeProcessingHubName = null;
         }
 
         private void CommandsProcessedEvent(object sender, CommandsProcessedEventArgs args)
@@ -687,8 +684,8 @@ namespace CardReaderUi
                         this.communicationState = CommandMode.NOTHING;
 
                         // Single matches the connection whose ConnectionName equals
-                        // activeProcessingHubID. No match, or several, throws, and the catch then
-                        // reports the failure through ReportCommunicatorError.
+                        // activeProcessingHubName. No match, or several, throws, and the catch
+                        // then reports the failure through ReportCommunicatorError.
                         AppState.clientList.Single(this.CommandResultsIsForThisClient).SendDataStoreStatus
                             (this.readerInfo.First(x => x.ReaderDescription == args.ReaderName), args.Commands);
                         break;
@@ -701,7 +698,7 @@ namespace CardReaderUi
                         break;
                 }
 
-                this.activeProcessingHubID = null;
+                this.activeProcessingHubName = null;
             }
             catch (Exception e)
             {
@@ -758,9 +755,9 @@ namespace CardReaderUi
         {
             SmartCardReader readerInfo = this.readerInfo.First(x => x.ReaderDescription == args.ReaderName);
             // Single throws here if no connection, or more than one, has a ConnectionName equal to
-            // activeProcessingHubID. In that case the active hub slot is not cleared.
+            // activeProcessingHubName. In that case the active hub slot is not cleared.
             AppState.clientList.Single(this.SendAppletDataToActiveProcessingHub).SendAppletData(readerInfo, args);
-            this.activeProcessingHubID = null;
+            this.activeProcessingHubName = null;
         }
 
         private void RequestAppletData(Guid readerID, AppletMetadata primaryApplet, AppletMetadata secondaryApplet, AppletMetadata thirdApplet)
@@ -959,14 +956,14 @@ namespace CardReaderUi
         {
             // Hubs are matched by ConnectionName, which AutoConnect hubs set to their URL, not by
             // connection ID.
-            return mc.ConnectionName == activeProcessingHubID;
+            return mc.ConnectionName == activeProcessingHubName;
         }
 
         private bool SendAppletDataToActiveProcessingHub(CardReaderHub mc)
         {
-            //Tells us if ActiveProcessingHubID is the same as one of our client connection names
+            //Tells us if ActiveProcessingHubName is the same as one of our client connection names
             //so we know which hub to send the read data to...
-            return mc.ConnectionName == activeProcessingHubID;
+            return mc.ConnectionName == activeProcessingHubName;
         }
     }
 }
