@@ -7,9 +7,7 @@ namespace OBMETRO.Configuration
     {
         public static T Get<T>(string appSettingName)
         {
-            object value = null;
-
-            value = ConfigurationManager.AppSettings[appSettingName];
+            object value = ConfigurationManager.AppSettings[appSettingName];
 
             if (value == null)
             {
@@ -24,9 +22,7 @@ namespace OBMETRO.Configuration
         /// </summary>
         public static T Get<T>(string appSettingName, T valueIfMissing)
         {
-            object value = null;
-
-            value = ConfigurationManager.AppSettings[appSettingName];
+            object value = ConfigurationManager.AppSettings[appSettingName];
 
             if (value == null)
             {

@@ -89,8 +89,7 @@ namespace OBMETRO.Net.Proxy
                 // OK ends the loop.
                 foreach (String uri in SitesToTest)
                 {
-                    Boolean outcome = IsProxyUsableFor(uri);
-                    if(outcome)
+                    if (IsProxyUsableFor(uri))
                     {
                         return true;
                     }
@@ -124,8 +123,7 @@ namespace OBMETRO.Net.Proxy
                 // report true.
                 foreach (String uri in SitesToTest)
                 {
-                    Boolean outcome = RequiresAuthenticationFor(uri);
-                    if (outcome)
+                    if (RequiresAuthenticationFor(uri))
                     {
                         return true;
                     }

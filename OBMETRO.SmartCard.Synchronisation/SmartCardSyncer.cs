@@ -65,9 +65,9 @@ namespace OBMETRO.SmartCard.Synchronisation
                 }
 
             var postData = JsonConvert.SerializeObject(mParams);
-            var mList = JsonConvert.DeserializeObject<List<BRARIVELSmartcardCommandWrapper>>(HttpUtils.GetResponse(_serviceConnection, _metadata.CardInsertedURL, postData));
+            var commandWrappers = JsonConvert.DeserializeObject<List<BRARIVELSmartcardCommandWrapper>>(HttpUtils.GetResponse(_serviceConnection, _metadata.CardInsertedURL, postData));
 
-            return BRARIVELCommandsToLibraryFormat(mList);
+            return BRARIVELCommandsToLibraryFormat(commandWrappers);
         }
 
         public List<SmartCardCommand> ProcessCommandListResponse(BRARIVELProcessCommandListResponseParameters mParams)
@@ -79,9 +79,9 @@ namespace OBMETRO.SmartCard.Synchronisation
             // command instead.
             var postData = string.Format("{0}\"CardReaderID\":\"{1}\",\"CompletedCommandList\":{2},\"StationID\":\"{3}\"{4}", "{", mParams.CardReaderID, serializedCommands, mParams.StationID, "}");
 
-            var mList = JsonConvert.DeserializeObject<List<BRARIVELSmartcardCommandWrapper>>(HttpUtils.GetResponse(_serviceConnection, _metadata.ProcessCommandListResponseURL, postData));
+            var commandWrappers = JsonConvert.DeserializeObject<List<BRARIVELSmartcardCommandWrapper>>(HttpUtils.GetResponse(_serviceConnection, _metadata.ProcessCommandListResponseURL, postData));
 
-            return BRARIVELCommandsToLibraryFormat(mList);
+            return BRARIVELCommandsToLibraryFormat(commandWrappers);
         }
 
         /// <summary>
@@ -141,19 +141,19 @@ namespace OBMETRO.SmartCard.Synchronisation
         private void CloseAllBrowserWindows()
         {
             var processes = System.Diagnostics.Process.GetProcesses();
-            foreach (var processName in processes)
+            foreach (var process in processes)
             {
-                if (processName.MainWindowTitle != "")
+                if (process.MainWindowTitle != "")
                 {
 
-                    var lowerCaseProcessName = processName.ProcessName.ToLower();
+                    var lowerCaseProcessName = process.ProcessName.ToLower();
                     if ((lowerCaseProcessName == "iexplore") || (lowerCaseProcessName == "iexplorer") || (lowerCaseProcessName == "chrome") || (lowerCaseProcessName == "firefox") || (lowerCaseProcessName == "microsoftedge"))
                     {
-                        processName.Kill();
+                        process.Kill();
                     }
                 }
 
-                processName.Dispose();
+                process.Dispose();
             }
         }
 
@@ -208,9 +208,9 @@ namespace OBMETRO.SmartCard.Synchronisation
                         bw.Write(Convert.FromBase64String(brarivelCommand.LengthExpected));
                     }
 
-                    var x = ms.ToArray();
-                    brarivelCommandHex = BitConverter.ToString(x);
-                    brarivelCommandEncoded = Convert.ToBase64String(x);
+                    var apduBytes = ms.ToArray();
+                    brarivelCommandHex = BitConverter.ToString(apduBytes);
+                    brarivelCommandEncoded = Convert.ToBase64String(apduBytes);
                 }
                 else
                 {

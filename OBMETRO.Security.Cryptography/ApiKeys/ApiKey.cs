@@ -57,9 +57,7 @@ namespace OBMETRO.Security.Cryptography.ApiKeys
             }
             var nonHashData = apiKey.Substring(0, 48);
 
-            bool result = IsHashMatch(apiKey.Substring(48, 16), nonHashData);
-            
-            return result;
+            return IsHashMatch(apiKey.Substring(48, 16), nonHashData);
         }
 
         public static bool Validate(string apiKey, string userIdentifier)
@@ -69,10 +67,7 @@ namespace OBMETRO.Security.Cryptography.ApiKeys
             {
                 return false;
             }
-            bool userIdentifierResult = IsHashMatch(apiKey.Substring(0, 16), userIdentifier);
-            bool apiKeyResult = userIdentifierResult && Validate(apiKey);
-
-            return userIdentifierResult && apiKeyResult;
+            return IsHashMatch(apiKey.Substring(0, 16), userIdentifier) && Validate(apiKey);
         }
         
         public static bool Validate(string apiKey, IFormattable userIdentifier)
@@ -82,8 +77,7 @@ namespace OBMETRO.Security.Cryptography.ApiKeys
 
         private static bool IsHashMatch(string signature,  string data)
         {
-            bool result = signature == data.ToShortHash();
-            return result;
+            return signature == data.ToShortHash();
         }
 
         private static string ToShortHash(this string str)

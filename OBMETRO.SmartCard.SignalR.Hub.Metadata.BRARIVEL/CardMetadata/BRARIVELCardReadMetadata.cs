@@ -43,17 +43,17 @@ namespace OBMETRO.SmartCard.SignalR.Hub.Metadata.BRARIVEL.CardMetadata
         public bool CanReadCard(string atr)
 		{
 			//return true if the ATR is a BRARIVEL ATR
-			StringBuilder HistoricalBytes = new StringBuilder();
+			StringBuilder atrText = new StringBuilder();
 
 			for (int i = 0; i < atr.Length; i += 2)
 			{
 				string s = atr.Substring(i, 2);
 
-				HistoricalBytes.Append(Convert.ToChar(Convert.ToUInt32(s, 16)));
+				atrText.Append(Convert.ToChar(Convert.ToUInt32(s, 16)));
 			}
 
 			// Matches "BRARIVEL" anywhere in the decoded text, case-sensitively.
-			if (HistoricalBytes.ToString().Contains("BRARIVEL"))
+			if (atrText.ToString().Contains("BRARIVEL"))
 			{
 				//it is a BRARIVEL card
 				return true;

@@ -36,7 +36,7 @@ namespace OBMETRO.SmartCard.SignalR.Hub.Metadata.BRARIVEL.Sync
 		public virtual bool CanSyncCard(string atr)
 		{
 			//return true if the ATR is a BRARIVEL ATR
-			StringBuilder HistoricalBytes = new StringBuilder();
+			StringBuilder atrText = new StringBuilder();
 
 			// The ATR must be an even-length hex string; an odd length makes Substring throw on
 			// the last pair. Each pair becomes one character, so "4359" reads as "CY".
@@ -44,12 +44,12 @@ namespace OBMETRO.SmartCard.SignalR.Hub.Metadata.BRARIVEL.Sync
 			{
 				string s = atr.Substring(i, 2);
 
-				HistoricalBytes.Append(Convert.ToChar(Convert.ToUInt32(s, 16)));
+				atrText.Append(Convert.ToChar(Convert.ToUInt32(s, 16)));
 			}
 
 			// The search covers every ATR byte, so the marker is found wherever it falls, not only
 			// in the historical bytes.
-			if (HistoricalBytes.ToString().Contains("BRARIVEL"))
+			if (atrText.ToString().Contains("BRARIVEL"))
 			{
 				//it is a BRARIVEL card
 				return true;
@@ -67,8 +67,8 @@ namespace OBMETRO.SmartCard.SignalR.Hub.Metadata.BRARIVEL.Sync
 
 			// A new syncer and service connection are built per call, so no sync state is held on
 			// this object between calls.
-			var synccer = new SmartCardSyncer(new SmartCardCommunicator(), new BRARIVELMetadata(), new ServiceConnection() { Url = _serviceURL });
-			var checkStatusResponse = synccer.CheckSyncStatus(new CheckSyncStatusParams()
+			var syncer = new SmartCardSyncer(new SmartCardCommunicator(), new BRARIVELMetadata(), new ServiceConnection() { Url = _serviceURL });
+			var checkStatusResponse = syncer.CheckSyncStatus(new CheckSyncStatusParams()
 			{
 				CardATR = atr,
 				CardSerialNo = serialNumber,
@@ -83,7 +83,7 @@ namespace OBMETRO.SmartCard.SignalR.Hub.Metadata.BRARIVEL.Sync
 			// away.
 			if (checkStatusResponse.SyncRequired)
 			{
-				commandList = synccer.CardInserted(new BRARIVELCardInsertedParams()
+				commandList = syncer.CardInserted(new BRARIVELCardInsertedParams()
 				{
 					CardATR = atr,
 					CardSerialNo = serialNumber,
@@ -109,11 +109,11 @@ namespace OBMETRO.SmartCard.SignalR.Hub.Metadata.BRARIVEL.Sync
 
 			// Only the first error command's message is reported, and an error always stops the
 			// sync even if other commands follow.
-			var ec = commandList.Where(c => c.CommandType == "Message_Error").FirstOrDefault();
-			if (ec != null)
+			var errorCommand = commandList.Where(c => c.CommandType == "Message_Error").FirstOrDefault();
+			if (errorCommand != null)
 			{
 				response.ContinueSync = false;
-				response.ErrorMessage = ec.Message;
+				response.ErrorMessage = errorCommand.Message;
 			}
 
 			response.Commands = commandList;
@@ -124,8 +124,8 @@ namespace OBMETRO.SmartCard.SignalR.Hub.Metadata.BRARIVEL.Sync
 		{
 			var response = new SyncResponse();
 			response.ContinueSync = true;
-			var synccer = new SmartCardSyncer(new SmartCardCommunicator(), new BRARIVELMetadata(), new ServiceConnection() { Url = _serviceURL });
-			var retCommandList = synccer.ProcessCommandListResponse(new BRARIVELProcessCommandListResponseParameters()
+			var syncer = new SmartCardSyncer(new SmartCardCommunicator(), new BRARIVELMetadata(), new ServiceConnection() { Url = _serviceURL });
+			var retCommandList = syncer.ProcessCommandListResponse(new BRARIVELProcessCommandListResponseParameters()
             {
                 CardReaderID = _readerID.ToString(),
                 StationID = _stationID.ToString(),
@@ -147,11 +147,11 @@ namespace OBMETRO.SmartCard.SignalR.Hub.Metadata.BRARIVEL.Sync
             }
 
             // Checked last, so an error also overrides a completion signal and adds its message.
-            var ec = retCommandList.Where(c => c.CommandType == "Message_Error").FirstOrDefault();
-			if (ec != null)
+            var errorCommand = retCommandList.Where(c => c.CommandType == "Message_Error").FirstOrDefault();
+			if (errorCommand != null)
 			{
 				response.ContinueSync = false;
-				response.ErrorMessage = ec.Message;
+				response.ErrorMessage = errorCommand.Message;
 			}
 
             response.Commands = retCommandList;
