@@ -38,10 +38,10 @@ public sealed class CardReaderHub : INotifyPropertyChanged
     /// Token values come from the stored connection so a restart can reuse them, and Build runs at
     /// once so the proxy callbacks are registered before any Connect.
     /// </summary>
-    public CardReaderHub(Guid iD, string hubName, string hubURL, string connectionName, string accessToken, string refreshToken,
+    public CardReaderHub(Guid connectionID, string hubName, string hubURL, string connectionName, string accessToken, string refreshToken,
         DateTime? accessTokenValidTo, string proxyUsername, string proxyPassword)
     {
-        this.ConnectionID = iD;
+        this.ConnectionID = connectionID;
         this._hubURL = hubURL;
         this._hubName = hubName;
         this._connectionName = connectionName;
@@ -523,7 +523,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         if (!HasAccessToken)
             this.SetAccessToken();
         if (IsConnected)
-            proxy.Invoke("SetMonitoringStatus", (object)cSName, (object)message);
+            proxy.Invoke("SetMonitoringStatus", cSName, message);
     }
 
     public void ReportInfo(string cSName, string message)
@@ -531,7 +531,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         if (!HasAccessToken)
             this.SetAccessToken();
         if (IsConnected)
-            proxy.Invoke(StringLookup.GetString(-1527869926), (object)cSName, (object)message);
+            proxy.Invoke(StringLookup.GetString(-1527869926), cSName, message);
     }
 
     private void ProxyPartnerSessionCallback(string cSName, string message)
@@ -555,9 +555,9 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         }
     }
 
-    private void ProxyReceiveApplets(string ClientId, AppletMetadata MetadataArgsOfflineAID, AppletMetadata MetadataArgsSelectAID, AppletMetadata MetadataArgsToBESelectedAID)
+    private void ProxyReceiveApplets(string readerId, AppletMetadata primaryApplet, AppletMetadata secondaryApplet, AppletMetadata thirdApplet)
     {
-        AppletMetadataChanged(this, new AppletMetadataChangedEventArgs(connection.ConnectionId, _connectionName, ClientId, MetadataArgsOfflineAID, MetadataArgsSelectAID, MetadataArgsToBESelectedAID));
+        AppletMetadataChanged(this, new AppletMetadataChangedEventArgs(connection.ConnectionId, _connectionName, readerId, primaryApplet, secondaryApplet, thirdApplet));
     }
 
     private void ProxyUpdateCommand(string clientID, List<OBMETRO.SmartCard.Communication.API.SmartCardCommand> commands)
@@ -634,7 +634,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
                 request.Proxy = proxy;
             }
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            request.ContentLength = (long)bytes.Length;
+            request.ContentLength = bytes.Length;
             using (Stream requestStream = request.GetRequestStream())
             {
                 requestStream.Write(bytes, 0, bytes.Length);

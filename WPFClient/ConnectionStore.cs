@@ -145,8 +145,7 @@ public sealed class ConnectionStore
 
     public ConnectionData FindConnection(Guid guid)
     {
-        var connection = connections.Where(a => a.ConnectionID == guid).SingleOrDefault();
-        return connection;
+        return connections.Where(a => a.ConnectionID == guid).SingleOrDefault();
     }
 
     /// <summary>

@@ -117,8 +117,7 @@ namespace CardReaderUi
         private void Communicator_Ready()
         {
             int foundHubs = ConnectionStore.GetInstance().GetConnections().Count;
-            List<string> data = new List<string>();
-            data = this.ReadHubURLSFromFile();
+            List<string> hubUrls = this.ReadHubURLSFromFile();
 
             // When stored connections exist, ConnectToDatabaseURLs handles them once the
             // communicator reports ready, so the window is just closed; that hides it to the tray,
@@ -128,12 +127,12 @@ namespace CardReaderUi
                 this.UpdateTrayIconToolTip();
                 this.Close();
             }
-            else if (data.Count > 0)
+            else if (hubUrls.Count > 0)
             {
                 // Only the first hub.cfg URL is probed for proxy authentication. Any login and
                 // password gathered there are then used for every URL in the file.
-                this.ConnectToFileURL(data[0]);
-                this.ConnectToMultipleFileURL(data, this.login, this.password);
+                this.ConnectToFileURL(hubUrls[0]);
+                this.ConnectToMultipleFileURL(hubUrls, this.login, this.password);
             }
             else if (foundHubs == 0)
             {
@@ -280,11 +279,11 @@ namespace CardReaderUi
                 {
                     // The reader filter is a case-sensitive substring match from app settings; a
                     // missing or empty value keeps every reader.
-                    readerNames = this.communicator.ListCardReaders().Where(name => name.Contains(filterString)).ToArray<string>().ToList<string>();
+                    readerNames = this.communicator.ListCardReaders().Where(name => name.Contains(filterString)).ToList();
                 }
                 else
                 {
-                    readerNames = this.communicator.ListCardReaders().ToList<string>();
+                    readerNames = this.communicator.ListCardReaders().ToList();
                 }
 
                 foreach (string name in readerNames)
@@ -296,7 +295,6 @@ namespace CardReaderUi
 
                 foreach (ConnectionData connection in ConnectionStore.GetInstance().GetConnections())
                 {
-                    client = null;
                     client = new CardReaderHub(connection.ConnectionID, "AutoConnect", connection.GetHubURL(), connection.ConnectionName, connection.GetAccessToken(),
                         connection.GetRefreshToken(), connection.GetAccessTokenValidTo(), connection.GetProxyUsername(), connection.GetProxyPassword());
 
@@ -406,14 +404,14 @@ namespace CardReaderUi
             this.nIcon.Text = text.Length > 64 ? text.Substring(0, 63) : text;
         }
 
-        private void ConnectToURLHelper(CardReaderHub client, string uidInput, string pinin)
+        private void ConnectToURLHelper(CardReaderHub client, string uidInput, string pinInput)
         {
             try
             {
                 client.TestProxyConnection();
-                if (uidInput != null && pinin != null)
+                if (uidInput != null && pinInput != null)
                 {
-                    client.Connect(uidInput, pinin);
+                    client.Connect(uidInput, pinInput);
                 }
                 else
                 {
@@ -663,11 +661,10 @@ namespace CardReaderUi
                 }
             }
 
-            Exception ex = new Exception(args.Message);
             // Both a synthetic exception carrying the message and the original exception are sent
             // to error reporting. The slot is cleared afterwards, so a failed request frees the
             // reader for the next hub.
-            ErrorReportingHolder.Client.Send(ex);
+            ErrorReportingHolder.Client.Send(new Exception(args.Message));
             ErrorReportingHolder.Client.Send(args.Exception);
             this.activeProcessingHubName = null;
         }
@@ -793,9 +790,9 @@ namespace CardReaderUi
             }
         }
 
-        private void ReportNotification(string hubUrl, string message)
+        private void ReportNotification(string title, string message)
         {
-            Bootstrapper.ShowNotification(hubUrl, message);
+            Bootstrapper.ShowNotification(title, message);
         }
 
         private void CredentialsButton_Click(object sender, RoutedEventArgs e)
@@ -836,25 +833,24 @@ namespace CardReaderUi
             }
         }
 
-        private void ConnectToMultipleFileURL(List<string> responseData, string loginInfo, string passwordInfo)
+        private void ConnectToMultipleFileURL(List<string> hubUrls, string loginInfo, string passwordInfo)
         {
-            if (responseData == null || responseData.Count == 0)
+            if (hubUrls == null || hubUrls.Count == 0)
             {
                 return;
             }
 
-            bool? diaResult = null;
-            ClientCreateWindow entry = new ClientCreateWindow(responseData[0]);
-            diaResult = entry.ShowDialog();
+            ClientCreateWindow entry = new ClientCreateWindow(hubUrls[0]);
+            bool? dialogResult = entry.ShowDialog();
 
-            if (diaResult == true)
+            if (dialogResult == true)
             {
                 string uidInput = entry.getCardIdInfo();
                 string pinInput = entry.getPasswordInfo();
 
                 // One card ID and PIN, entered once for the first URL, is used for every hub in
                 // the list.
-                foreach (string url in responseData)
+                foreach (string url in hubUrls)
                 {
                     CardReaderHub newClient = new CardReaderHub(Guid.NewGuid(), "AutoConnect", url, url, null, null, null, loginInfo, passwordInfo);
 
@@ -913,7 +909,6 @@ namespace CardReaderUi
             this.UpdateTrayIconToolTip();
             AppState.clientList.Clear();
             this.mainWindowData.Clients.Clear();
-            hubUrls = new List<string>();
             hubUrls = this.ReadHubURLSFromFile();
             this.ConnectToMultipleFileURL(hubUrls, this.login, this.password);
         }
@@ -952,18 +947,18 @@ namespace CardReaderUi
             this.Exit_Click();
         }
 
-        private bool CommandResultsIsForThisClient(CardReaderHub mc)
+        private bool CommandResultsIsForThisClient(CardReaderHub client)
         {
             // Hubs are matched by ConnectionName, which AutoConnect hubs set to their URL, not by
             // connection ID.
-            return mc.ConnectionName == activeProcessingHubName;
+            return client.ConnectionName == activeProcessingHubName;
         }
 
-        private bool SendAppletDataToActiveProcessingHub(CardReaderHub mc)
+        private bool SendAppletDataToActiveProcessingHub(CardReaderHub client)
         {
             //Tells us if ActiveProcessingHubName is the same as one of our client connection names
             //so we know which hub to send the read data to...
-            return mc.ConnectionName == activeProcessingHubName;
+            return client.ConnectionName == activeProcessingHubName;
         }
     }
 }
