@@ -2,7 +2,7 @@ using OBMETRO.SmartCard.Communication;
 using System;
 
 /// <summary>
-/// Identifies the reader a delete command targets.
+/// Identifies the connection (its CardReaderHub) a delete command targets.
 /// </summary>
 public sealed class ReaderSelectedEventArgs : EventArgs
 {
