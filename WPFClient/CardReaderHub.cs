@@ -582,12 +582,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         request.Method = "GET";
         request.ContentType = "application/x-www-form-urlencoded";
 
-        if (_proxyUsername != string.Empty && _proxyUsername != null && _proxyPassword != string.Empty && _proxyPassword != null)
-        {
-            WebProxy proxy = new WebProxy(_hubURL);
-            proxy.Credentials = new NetworkCredential(_proxyUsername, _proxyPassword);
-            request.Proxy = proxy;
-        }
+        this.SetProxy(request);
 
         try
         {
@@ -610,6 +605,20 @@ public sealed class CardReaderHub : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// Sends the request through the hub URL as an authenticated proxy when both proxy credentials
+    /// are set.
+    /// </summary>
+    private void SetProxy(HttpWebRequest request)
+    {
+        if (_proxyUsername != string.Empty && _proxyUsername != null && _proxyPassword != string.Empty && _proxyPassword != null)
+        {
+            WebProxy proxy = new WebProxy(_hubURL);
+            proxy.Credentials = new NetworkCredential(_proxyUsername, _proxyPassword);
+            request.Proxy = proxy;
+        }
+    }
+
+    /// <summary>
     /// Password grant against hubURL + "oauth/token", so the hub URL must end with a slash. On
     /// success the new tokens are also written back to the connection store.
     /// </summary>
@@ -627,12 +636,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         string text = string.Concat("grant_type=password&username=", Uri.EscapeDataString(userName ?? string.Empty), "&password=", Uri.EscapeDataString(password ?? string.Empty), "&connectionID=", ConnectionID);
         try
         {
-            if (_proxyUsername != string.Empty && _proxyUsername != null && _proxyPassword != string.Empty && _proxyPassword != null)
-            {
-                WebProxy proxy = new WebProxy(_hubURL);
-                proxy.Credentials = new NetworkCredential(_proxyUsername, _proxyPassword);
-                request.Proxy = proxy;
-            }
+            this.SetProxy(request);
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             request.ContentLength = bytes.Length;
             using (Stream requestStream = request.GetRequestStream())
@@ -706,12 +710,7 @@ public sealed class CardReaderHub : INotifyPropertyChanged
         var text = @"grant_type=refresh_token&connectionID=" + ConnectionID + @"&refresh_token=" + Uri.EscapeDataString(_refreshToken ?? string.Empty);
         try
         {
-            if (_proxyUsername != string.Empty && _proxyUsername != null && _proxyPassword != string.Empty && _proxyPassword != null)
-            {
-                WebProxy proxy = new WebProxy(_hubURL);
-                proxy.Credentials = new NetworkCredential(_proxyUsername, _proxyPassword);
-                request.Proxy = proxy;
-            }
+            this.SetProxy(request);
             var bytes = Encoding.UTF8.GetBytes(text);
             request.ContentLength = bytes.Length;
             using (var reqStream = request.GetRequestStream())
