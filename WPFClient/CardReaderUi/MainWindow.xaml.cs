@@ -522,10 +522,7 @@ namespace CardReaderUi
                 this.RequestAppletData(Guid.Parse(args.ReaderId), args.PrimaryApplet, args.SecondaryApplet, args.ThirdApplet);
                 return;
             }
-            // Reporting clears the slot, but it still belongs to the request in progress.
-            string activeHubName = this.activeProcessingHubName;
-            this.ReportCommunicatorError(this, new ReportErrorEventArgs(readerName, "Card reader is busy.", null));
-            this.activeProcessingHubName = activeHubName;
+            this.ReportBusy(readerName);
         }
 
         private void OnReaderCommandReceived(object sender, ReaderCommandEventArgs args)
@@ -541,7 +538,15 @@ namespace CardReaderUi
                 this.CommandHandler(Guid.Parse(args.HubId), Guid.Parse(args.ReaderId), args.Commands);
                 return;
             }
-            // Reporting clears the slot, but it still belongs to the request in progress.
+            this.ReportBusy(readerName);
+        }
+
+        /// <summary>
+        /// Reports the reader busy like any communicator error. Reporting clears the slot, but it
+        /// still belongs to the request in progress.
+        /// </summary>
+        private void ReportBusy(string readerName)
+        {
             string activeHubName = this.activeProcessingHubName;
             this.ReportCommunicatorError(this, new ReportErrorEventArgs(readerName, "Card reader is busy.", null));
             this.activeProcessingHubName = activeHubName;
